@@ -298,9 +298,7 @@ namespace FeverDetection
                     linesCount += 1;
 
                     CsvFileDataRow csvFileDataRow = new CsvFileDataRow(line);
-                    // The coordinates are joined with no separator, so 1,23,4,5 and 12,3,4,5 both
-                    // give "12345".
-                    imageId = csvFileDataRow.CsvFileData.Coordinate_x1.ToString() + csvFileDataRow.CsvFileData.Coordinate_y1.ToString() + csvFileDataRow.CsvFileData.Coordinate_x2.ToString() + csvFileDataRow.CsvFileData.Coordinate_y2.ToString();
+                    imageId = csvFileDataRow.CsvFileData.Coordinate_x1.ToString() + "," + csvFileDataRow.CsvFileData.Coordinate_y1.ToString() + "," + csvFileDataRow.CsvFileData.Coordinate_x2.ToString() + "," + csvFileDataRow.CsvFileData.Coordinate_y2.ToString();
 
                     if (mPreviousImageId != "none" && imageId != "" && imageId == mPreviousImageId)
                     {

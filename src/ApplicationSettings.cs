@@ -80,7 +80,7 @@ namespace FeverDetection
         {
             get
             {
-                return mFilePath + "\\" + mFileName;
+                return Path.Combine(mFilePath, mFileName);
             }
         }
 
@@ -232,7 +232,7 @@ namespace FeverDetection
             {
                 get
                 {
-                    return mCsvDataFilePath + "\\" + CsvDataFileName;
+                    return Path.Combine(mCsvDataFilePath, CsvDataFileName);
                 }
             }
 
@@ -250,7 +250,7 @@ namespace FeverDetection
             {
                 get
                 {
-                    return mLogFilePath + "\\" + LogFileName;
+                    return Path.Combine(mLogFilePath, LogFileName);
                 }
             }
             public bool LogDiagnosticEvents { get; set; }

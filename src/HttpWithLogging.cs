@@ -1,9 +1,10 @@
+using EventLogger_;
 using System;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 
-namespace FeverDetection
+namespace HttpLogging_
 {
     public class HttpWithLogging
     {
