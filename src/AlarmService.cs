@@ -166,9 +166,11 @@ namespace FeverDetection
                         // ReadWrite access is needed because the file is truncated after reading.
                         fileStream = new FileStream(fileSystemEventArgs.FullPath, FileMode.Open, FileAccess.ReadWrite);
                         fileStream.Seek(mPreviousFileLength, SeekOrigin.Begin);
-                        // The count returned by Read is not checked; if fewer bytes arrive, the
-                        // rest of the buffer stays zero.
-                        fileStream.Read(bytesRead, 0, numberOfBytesToRead);
+                        // Read up to the end as it is now, not the count sampled in OnChanged, so
+                        // rows appended since then are not cut off below. The count returned by
+                        // Read is not checked; if fewer bytes arrive, the rest of the buffer stays zero.
+                        bytesRead = new byte[fileStream.Length - mPreviousFileLength];
+                        fileStream.Read(bytesRead, 0, bytesRead.Length);
 
                         // Three modes: empty the file and start again at offset 0; cut the file
                         // back to its previous length so processed rows are removed; or keep the

@@ -39,8 +39,8 @@ namespace HttpLogging_
         {
             var requestString = httpRequestMessage.ToString();
             mEventLogger.LogEvent(EventLogger.EventId.HttpEvent, requestString, "");
-            // Content must not be null here; a request with no body fails before anything is sent.
-            var contentString = await httpRequestMessage.Content.ReadAsStringAsync();
+            // A request with no body, such as a plain GET, logs an empty content string.
+            var contentString = httpRequestMessage.Content == null ? "" : await httpRequestMessage.Content.ReadAsStringAsync();
             mEventLogger.LogEvent(EventLogger.EventId.HttpEvent, contentString, "");
 
             // The request content is read before sending so it can be logged; the request message
@@ -92,7 +92,7 @@ namespace HttpLogging_
         {
             var requestString = httpRequestMessage.ToString();
             mEventLogger.LogEvent(EventLogger.EventId.HttpEvent, requestString, "");
-            var contentString = await httpRequestMessage.Content.ReadAsStringAsync();
+            var contentString = httpRequestMessage.Content == null ? "" : await httpRequestMessage.Content.ReadAsStringAsync();
             mEventLogger.LogEvent(EventLogger.EventId.HttpEvent, contentString, "");
 
             var httpResponseMsg = await httpClient.SendAsync(httpRequestMessage);

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace FeverDetection.Tests
@@ -69,6 +70,30 @@ namespace FeverDetection.Tests
             Append("6,6,6,6,38,37");
             Assert.Equal("fever 38 37", NextRaised());
             Assert.Contains(mLogged, entry => entry.Contains("CsvFileError,\"ProcessNewData:"));
+            mAlarmService.StopService();
+        }
+
+        /// <summary>
+        /// The camera software holds the file while it appends a second row; once it lets go, the
+        /// file is emptied and both rows are raised.
+        /// </summary>
+        [Fact]
+        public void RowAppendedWhileFileIsHeldIsNotCutOff()
+        {
+            mAlarmService.StartService();
+
+            using (FileStream camera = new FileStream(mCsvFile, FileMode.Append, FileAccess.Write, FileShare.None))
+            {
+                camera.Write(Encoding.ASCII.GetBytes("1,1,1,1,36.1,37\n"));
+                camera.Flush();
+                Thread.Sleep(500);
+                camera.Write(Encoding.ASCII.GetBytes("2,2,2,2,38.2,37\n"));
+                camera.Flush();
+                Thread.Sleep(300);
+            }
+
+            Assert.Equal("face 36.1 37", NextRaised());
+            Assert.Equal("fever 38.2 37", NextRaised());
             mAlarmService.StopService();
         }
 

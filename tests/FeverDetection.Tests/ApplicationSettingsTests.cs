@@ -58,6 +58,14 @@ namespace FeverDetection.Tests
             File.WriteAllText(mSettingsFile, mShippedSettings.Replace("1.0.0.0", "a.b"));
             new ApplicationSettings("1.0.0.0");
             Assert.Contains("ApplicationError,\"Error: could not parse the version number (a.b)", LogFileText());
+
+            File.WriteAllText(mSettingsFile, mShippedSettings.Replace("1.0.0.0", "1"));
+            new ApplicationSettings("1.0.0.0");
+            Assert.Contains("could not parse the version number (1)", LogFileText());
+
+            File.WriteAllText(mSettingsFile, mShippedSettings.Replace("<SoftwareVersionNumber>1.0.0.0</SoftwareVersionNumber>", ""));
+            new ApplicationSettings("1.0.0.0");
+            Assert.Contains("could not parse the version number ()", LogFileText());
         }
 
         [Fact]

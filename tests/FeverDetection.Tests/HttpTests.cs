@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using HttpLogging_;
 using Xunit;
 
 namespace FeverDetection.Tests
@@ -30,7 +31,7 @@ namespace FeverDetection.Tests
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
                 string path = request.RequestUri.AbsolutePath;
-                JsonElement body = JsonDocument.Parse(await request.Content.ReadAsStringAsync()).RootElement;
+                JsonElement body = JsonDocument.Parse(request.Content == null ? "null" : await request.Content.ReadAsStringAsync()).RootElement;
                 string header = request.Headers.Contains("APIKey") ? "APIKey=" + request.Headers.GetValues("APIKey").First() : string.Join(";", request.Headers.Select(h => h.Key + "=" + h.Value.First()));
                 Requests.Enqueue(path + " " + header + " " + body.GetRawText());
                 if (path == "/config/login")
@@ -135,6 +136,17 @@ namespace FeverDetection.Tests
             Assert.Contains("Previous login may not have expired", WaitForLogged("Previous login may not have expired", "failed"));
             Assert.Contains("encoder successful", WaitForLogged("encoder successful", "failed"));
             Assert.Equal(2, mDevice.Requests.Count(request => request.StartsWith("/config/system_event APIKey=key-5555")));
+        }
+
+        [Fact]
+        public void RequestWithNoBodyIsSent()
+        {
+            HttpClient httpClient = new HttpClient(mDevice);
+
+            (bool sent, _) = new HttpWithLogging(httpClient).SendDataAsync(httpClient, new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:8090/")).Result;
+
+            Assert.True(sent);
+            Assert.Single(mDevice.Requests);
         }
 
         [Fact]
