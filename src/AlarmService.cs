@@ -136,18 +136,14 @@ namespace FeverDetection
         /// has passed. Opening may fail while the camera software still holds the file, so it
         /// retries every CsvFileReadAccessRetryTimeMs.
         /// </summary>
-        private async Task<(byte[], bool)> ReadInsertedCsvFileData(FileSystemEventArgs fileSystemEventArgs, int numberOfBytesToRead)
+        private async Task<(byte[], bool)> ReadInsertedCsvFileData(FileSystemEventArgs fileSystemEventArgs)
         {
-            FileInfo info = new FileInfo(fileSystemEventArgs.FullPath);
-            byte[] bytesRead = new byte[numberOfBytesToRead];
-
-            Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
+            Stopwatch stopwatch = new Stopwatch();
 
             int tryCount = 1;
             string exceptionMessage = "";
             long elapsed = 0;
             long lockTimespanNs = 0;
-            long startTime = DateTime.Now.Ticks;
             stopwatch.Start();
 
             await csvFileSemaphoreSlim.WaitAsync();
@@ -169,7 +165,7 @@ namespace FeverDetection
                         // Read up to the end as it is now, not the count sampled in OnChanged, so
                         // rows appended since then are not cut off below. The count returned by
                         // Read is not checked; if fewer bytes arrive, the rest of the buffer stays zero.
-                        bytesRead = new byte[fileStream.Length - mPreviousFileLength];
+                        byte[] bytesRead = new byte[fileStream.Length - mPreviousFileLength];
                         fileStream.Read(bytesRead, 0, bytesRead.Length);
 
                         // Three modes: empty the file and start again at offset 0; cut the file
@@ -239,8 +235,6 @@ namespace FeverDetection
         private async void OnChanged(object source, FileSystemEventArgs fileSystemEventArgs)
         {
 
-            long dbg = StopwatchExtensions.GetTimestampInMicroseconds();
-
             //File size should increase in size after been updated
             FileInfo info = new FileInfo(fileSystemEventArgs.FullPath);
             // If the file shrank or another handler already took these bytes, the count is zero or
@@ -263,7 +257,7 @@ namespace FeverDetection
                 bool result = false;
                 try
                 {
-                    (bytesRead, result) = await ReadInsertedCsvFileData(fileSystemEventArgs, numberOfNewBytes);
+                    (bytesRead, result) = await ReadInsertedCsvFileData(fileSystemEventArgs);
 
                 }
                 catch (Exception e)

@@ -113,7 +113,6 @@ namespace FeverDetection
         /// </summary>
         public void GetSettingsFromFile()
         {
-            var eventLogger = new EventLogger();
             if (File.Exists(FilePathAndFileName))
             {
                 ReadSettingsData();

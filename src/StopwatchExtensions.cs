@@ -8,10 +8,5 @@ namespace FeverDetection
         {
             return (long)(stopwatch.ElapsedTicks * (1000000000.0 / Stopwatch.Frequency));
         }
-
-        public static long GetTimestampInMicroseconds()
-        {
-            return (long)(Stopwatch.GetTimestamp() * (1000000.0 / Stopwatch.Frequency));
-        }
     }
 }
