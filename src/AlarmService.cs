@@ -19,7 +19,7 @@ namespace FeverDetection
         /// Byte offset where unread data starts; rows before it have already been processed.
         /// </summary>
         private long mPreviousFileLength;
-        private FileSystemWatcher mfileSystemWatcher;
+        private FileSystemWatcher mFileSystemWatcher;
         private EventLogger mEventLogger;
 
         public event EventHandler<FaceDetectedEventArgs> FaceDetected;
@@ -88,7 +88,7 @@ namespace FeverDetection
         /// </summary>
         public void StartService()
         {
-            if (mfileSystemWatcher == null)
+            if (mFileSystemWatcher == null)
             {
 
                 if (File.Exists(ApplicationSettings.Data.CsvDataFilePathAndFileName))
@@ -102,34 +102,34 @@ namespace FeverDetection
                     mPreviousFileLength = 0;
                 }
 
-                mfileSystemWatcher = new FileSystemWatcher(ApplicationSettings.Data.CsvDataFilePath, "*.csv");
+                mFileSystemWatcher = new FileSystemWatcher(ApplicationSettings.Data.CsvDataFilePath, "*.csv");
                 // LastAccess is included because the camera software may update the file without
                 // changing LastWrite; reads made here may also raise extra events, which the
                 // length check in OnChanged drops.
-                mfileSystemWatcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite;
-                mfileSystemWatcher.Changed += new FileSystemEventHandler(OnChanged);
+                mFileSystemWatcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite;
+                mFileSystemWatcher.Changed += new FileSystemEventHandler(OnChanged);
             }
 
             mEventLogger.LogEvent(EventLogger.EventId.ApplicationEvent, "Detection started", "");
             //Start watching file changes
-            mfileSystemWatcher.EnableRaisingEvents = true;
+            mFileSystemWatcher.EnableRaisingEvents = true;
         }
 
         public void StopService()
         {
-            if (mfileSystemWatcher == null)
+            if (mFileSystemWatcher == null)
                 return;
 
             mEventLogger.LogEvent(EventLogger.EventId.ApplicationEvent, "Detection stopped", "");
             //Stop watching file changes
-            mfileSystemWatcher.EnableRaisingEvents = false;
+            mFileSystemWatcher.EnableRaisingEvents = false;
         }
         public bool IsRunning()
         {
-            if (mfileSystemWatcher == null)
+            if (mFileSystemWatcher == null)
                 return false;
 
-            return mfileSystemWatcher.EnableRaisingEvents;
+            return mFileSystemWatcher.EnableRaisingEvents;
         }
         /// <summary>
         /// Returns the bytes and true, or null and false once CsvFileReadAccessTimeoutMilliseconds

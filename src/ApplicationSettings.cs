@@ -96,13 +96,13 @@ namespace FeverDetection
         private bool GetVersionAsFloat(string versionNumber, ref float versionNumbersAsFloat)
         {
             // Check version number in file and report error if it is higher than the version number of this software as this may cause problems
-            string[] store_array = (versionNumber ?? "").Split('.', StringSplitOptions.None);
+            string[] versionParts = (versionNumber ?? "").Split('.', StringSplitOptions.None);
 
             // Major and minor are read as whole numbers, so 1.10 is newer than 1.9; a version that
             // is missing or has no minor part does not parse and compares as 0.
             int major = 0;
             int minor = 0;
-            bool parsed = store_array.Length > 1 && int.TryParse(store_array[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out major) && int.TryParse(store_array[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out minor);
+            bool parsed = versionParts.Length > 1 && int.TryParse(versionParts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out major) && int.TryParse(versionParts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out minor);
             versionNumbersAsFloat = parsed ? major * 65536f + minor : 0;
             return parsed;
         }

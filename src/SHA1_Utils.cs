@@ -11,8 +11,8 @@ namespace FeverDetection
         /// </summary>
         public static string SHA1HashStringFromUTF8String(String s)
         {
-            Byte[] asciiBytes = Encoding.UTF8.GetBytes(s);
-            Byte[] hashedBytes = SHA1.Create().ComputeHash(asciiBytes);
+            Byte[] utf8Bytes = Encoding.UTF8.GetBytes(s);
+            Byte[] hashedBytes = SHA1.Create().ComputeHash(utf8Bytes);
             return HexStringFromBytes(hashedBytes);
         }
 
