@@ -239,7 +239,7 @@ namespace FeverDetection
             FileInfo info = new FileInfo(fileSystemEventArgs.FullPath);
             // If the file shrank or another handler already took these bytes, the count is zero or
             // negative and the event is ignored.
-            int numberOfNewBytes = (int)(info.Length - mPreviousFileLength);
+            long numberOfNewBytes = info.Length - mPreviousFileLength;
 
             if (numberOfNewBytes <= 0)
                 return;
